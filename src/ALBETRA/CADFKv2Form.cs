@@ -146,7 +146,8 @@ namespace ALBETRA
             try
             {
                 Componente c = FBContexto.ObterComponente(Convert.ToInt32(nSeqComponente));
-                if (c == null)
+                // An unknown id comes back with default fields: Dispositivo stays null.
+                if (c == null || c.Dispositivo == null)
                 {
                     LbLStatus.Text = "Erro ao obter componente!";
                     LbLStatus.Refresh();
@@ -519,7 +520,8 @@ namespace ALBETRA
                                         SetaStatus(sMsg + "Obter Pessoa Try[" + nTry.ToString() + "]");
                                         p = FBContexto.ObterPessoa(Convert.ToInt32(c.EnrollNumber), 15);
 
-                                        if (p != null)
+                                        // No enrollment match comes back as a null Nome.
+                                        if (p != null && p.Nome != null)
                                         {
                                             p.Nome = LimparAcentos(p.Nome);
                                             break;
