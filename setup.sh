@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Prepares this machine for WeldeVex (Debian, as root); safe to run twice: installs Mono, Xvfb,
+# Prepares this machine for WeldeVex (Debian, as root); safe to run twice: installs Mono, Xvfb, openbox,
 # libgdiplus and the Firebird 3 server where missing, starts Firebird on 127.0.0.1:3050, sets the
 # SYSDBA password, creates the database from src/Banco/schema.sql and writes the registry
 # settings that FBContexto.getConexao reads (CurrentUser, and the LocalMachine environment "local").
@@ -13,7 +13,7 @@ SENHA_CRIPTO=5A84AD6082A24AF112D4
 USUARIO_CRIPTO=5A8E40F20126D8
 
 faltam=()
-for p in mono-devel xvfb xauth libgdiplus firebird3.0-server firebird3.0-utils; do
+for p in mono-devel xvfb xauth openbox libgdiplus firebird3.0-server firebird3.0-utils; do
   dpkg -s "$p" >/dev/null 2>&1 || faltam+=("$p")
 done
 if [ ${#faltam[@]} -gt 0 ]; then
