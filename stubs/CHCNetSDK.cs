@@ -290,13 +290,14 @@ namespace BriteDex.Bibliotecas
 
             string sCartao = Cartao(lpInBuff.byCardNo);
             byte[] foto = new byte[lpInBuff.pFaceBuffer == IntPtr.Zero ? 0 : lpInBuff.dwFaceLen];
+            // A record without image data is answered, but refused (receive status 0).
             if (foto.Length > 0)
             {
                 Marshal.Copy(lpInBuff.pFaceBuffer, foto, 0, foto.Length);
+                faces[sCartao] = foto;
             }
-            faces[sCartao] = foto;
-            lpOutBuff.byRecvStatus = 1;
-            Log("SET_FACE " + sCartao + " " + foto.Length + " bytes");
+            lpOutBuff.byRecvStatus = (byte)(foto.Length > 0 ? 1 : 0);
+            Log("SET_FACE " + sCartao + " " + foto.Length + " bytes -> " + lpOutBuff.byRecvStatus);
             return NET_SDK_GET_NEXT_STATUS_SUCCESS;
         }
 

@@ -26,7 +26,7 @@ namespace WeldeVex.Tests
         }
 
         [Fact]
-        public void FotoAte200KBVaiComImagemMaiorOuAusenteVaiSemImagem()
+        public void FotoAte200KBVaiComImagemMaiorOuAusenteVaiSemImagemERecusada()
         {
             var hc = new HCSDKCadastroClass();
             string limite = Path.GetTempFileName();
@@ -43,10 +43,17 @@ namespace WeldeVex.Tests
                 Assert.True(hc.DeletarFace(0, "9002"));
                 Assert.False(hc.DeletarFace(0, "9002"));
 
-                Assert.True(hc.EnviarFace(0, "9003", grande));
-                Assert.True(hc.EnviarFace(0, "9004", limite + ".inexistente"));
+                Assert.False(hc.EnviarFace(0, "9003", grande));
+                Assert.False(hc.EnviarFace(0, "9004", limite + ".inexistente"));
                 Assert.Contains("SET_FACE 9003 0 bytes", saida.ToString());
                 Assert.Contains("SET_FACE 9004 0 bytes", saida.ToString());
+
+                // A photo that another program holds open for reading is still read.
+                using (new FileStream(limite, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    Assert.True(hc.EnviarFace(0, "9005", limite));
+                }
+                Assert.Contains("SET_FACE 9005 204800 bytes", saida.ToString());
             }
             finally
             {

@@ -260,11 +260,11 @@ namespace WeldeVex.Bibliotecas
 
             // Unlike ObterDado, there is a single start attempt with no retry.
             m_lGetCardCfgHandle = CHCNetSDK.NET_DVR_StartRemoteConfig(m_UserID, CHCNetSDK.NET_DVR_DEL_CARD, ptrCardCond, (int)m_struCardCond.dwSize, null, mainFormHandle);
-            // Only the condition buffer is freed on this path; ptrCardSend and ptrCardStatus are
-            // left allocated.
             if (m_lGetCardCfgHandle < 0)
             {
                 Marshal.FreeHGlobal(ptrCardCond);
+                Marshal.FreeHGlobal(ptrCardSend);
+                Marshal.FreeHGlobal(ptrCardStatus);
                 return false;
             }
             int dwState = 1000;
@@ -528,10 +528,10 @@ namespace WeldeVex.Bibliotecas
                 switch (nState)
                 {
                     case CHCNetSDK.NET_SDK_GET_NEXT_STATUS_SUCCESS:
-                        // A SUCCESS whose byRecvStatus is not 1 ends the loop, but bBackRes is
-                        // still set to true on the next line.
+                        // A SUCCESS whose byRecvStatus is not 1 ends the loop and leaves
+                        // bBackRes false.
                         ProcessSetFaceData(ref struFaceStatus, ref flag);
-                        bBackRes  = true;
+                        bBackRes  = struFaceStatus.byRecvStatus == 1;
                         break;
                     case CHCNetSDK.NET_SDK_GET_NEXT_STATUS_NEED_WAIT:
                         Thread.Sleep(50);
@@ -577,7 +577,7 @@ namespace WeldeVex.Bibliotecas
             }
 
             // The File.Exists check above means OpenOrCreate normally just opens the file.
-            FileStream fs = new FileStream(filePath, FileMode.OpenOrCreate);
+            FileStream fs = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.Read);
             if (fs.Length == 0) 
             {
                 fs.Close();
