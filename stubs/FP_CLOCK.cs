@@ -14,6 +14,10 @@ namespace FP_CLOCKLib
         readonly HashSet<string> dados = new HashSet<string>();
         readonly Dictionary<int, int> fotos = new Dictionary<int, int>();
 
+        // How many of the next SetUserName calls the terminal refuses, as when it is busy; only
+        // a test sets it.
+        public int Ocupado;
+
         static bool Log(string chamada, bool ret)
         {
             Console.WriteLine("FP_CLOCK " + chamada + " -> " + ret);
@@ -52,6 +56,11 @@ namespace FP_CLOCKLib
         public bool SetUserName(int flag, int terminal, int enroll, int eTerminal, ref object name)
         {
             string nome = (string)((VariantWrapper)name).WrappedObject;
+            if (Ocupado > 0)
+            {
+                Ocupado--;
+                return Log("SetUserName(" + terminal + ", " + enroll + ", \"" + nome + "\") ocupado", false);
+            }
             nomes[enroll] = nome;
             return Log("SetUserName(" + terminal + ", " + enroll + ", \"" + nome + "\")", true);
         }

@@ -544,14 +544,16 @@ namespace ALBETRA
 
                                     nTry = 0;
                                     object vNome = null;
+                                    bool bEnviado = false;
                                     while (true)
                                     {
                                         SetaStatus("Enviar Dados Try[" + nTry.ToString() + "]");
                                         vNome = new VariantWrapper(p.Nome);
                                         // nTry > 5 also ends the loop after the seventh failure,
-                                        // and the check below tells that exit apart from a
+                                        // and bEnviado below tells that exit apart from a
                                         // success.
-                                        if (axFP_CLOCK.SetUserName(0, terminalID, Convert.ToInt32(c.EnrollNumber), 1, ref vNome) || nTry > 5)
+                                        bEnviado = axFP_CLOCK.SetUserName(0, terminalID, Convert.ToInt32(c.EnrollNumber), 1, ref vNome);
+                                        if (bEnviado || nTry > 5)
                                         {
                                             break ;
                                         }
@@ -562,7 +564,7 @@ namespace ALBETRA
                                         }
                                     }
 
-                                    if (nTry > 5)
+                                    if (!bEnviado)
                                     {
                                         throw new Exception(sMsg + "Erro ao Enviar Dados da Pessoa para o Leitor!");
                                     }

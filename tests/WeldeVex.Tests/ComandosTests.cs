@@ -42,6 +42,23 @@ namespace WeldeVex.Tests
         }
 
         [Fact]
+        public void NomeAceitoNaSetimaTentativaMarcaExecutado()
+        {
+            Banco.Pessoas();
+            Banco.Componente(109, "127.0.0.1");
+            Banco.Comando(109, "FK_PutEnrollData", "41");
+
+            using (var tela = new Tela(109))
+            {
+                tela.Form.axFP_CLOCK.Ocupado = 6;
+                Assert.True(Tela.Esperar(() => tela.Lotes == 2, 20));
+
+                Assert.Contains("Enviar Dados Try[6]", tela.Status);
+                Assert.Equal("S", Banco.Executados(109));
+            }
+        }
+
+        [Fact]
         public void TerminalSemPingParaOLote()
         {
             Banco.Pessoas();
