@@ -56,13 +56,16 @@ namespace FP_CLOCKLib
         public bool SetUserName(int flag, int terminal, int enroll, int eTerminal, ref object name)
         {
             string nome = (string)((VariantWrapper)name).WrappedObject;
-            if (Ocupado > 0)
+            bool ret = Ocupado <= 0;
+            if (ret)
+            {
+                nomes[enroll] = nome;
+            }
+            else
             {
                 Ocupado--;
-                return Log("SetUserName(" + terminal + ", " + enroll + ", \"" + nome + "\") ocupado", false);
             }
-            nomes[enroll] = nome;
-            return Log("SetUserName(" + terminal + ", " + enroll + ", \"" + nome + "\")", true);
+            return Log("SetUserName(" + terminal + ", " + enroll + ", \"" + nome + "\")", ret);
         }
 
         public bool SetEnrollData(int terminal, int enroll, int eTerminal, int backup, int privilege, ref object data, int password)
