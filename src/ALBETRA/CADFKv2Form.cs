@@ -138,14 +138,14 @@ namespace ALBETRA
         /// found, tFechar closes the app after 10 s. If an exception is thrown, neither timer
         /// starts and the form just shows the error.
         /// </summary>
-        private void PrincipalForm_Load(object sender, EventArgs e)
+        private void CADFKv2Form_Load(object sender, EventArgs e)
         {
             Text = "WeldeVex FKv2 [" + nSeqComponente + "] - " + gVersao;
 
             pFechando.Visible = false;
             try
             {
-                Componente c = FBContexto.ObterComponente(Convert.ToInt32(nSeqComponente));
+                Componente c = FBContexto.ObterComponente(nSeqComponente);
                 // An unknown id comes back with default fields: Dispositivo stays null.
                 if (c == null || c.Dispositivo == null)
                 {
@@ -165,7 +165,7 @@ namespace ALBETRA
                 strIP = LblIP.Text;
                 // The port is parsed back from the label text, so the label must hold the plain
                 // number.
-                nPort = Convert.ToInt32(LblPorta.Text); ;
+                nPort = Convert.ToInt32(LblPorta.Text);
 
                 timer.Enabled = true;
                 tMinimiza.Enabled = true;
@@ -291,7 +291,7 @@ namespace ALBETRA
                         {
                             throw new Exception("FORM CLOSING!");
                         }
-                        LblInicio.Text = ((i + 1).ToString() + "/" + ListaC.Count.ToString() + " (" + nCount.ToString() + ") " + startTime.ToString("G"));
+                        LblInicio.Text = (i + 1).ToString() + "/" + ListaC.Count.ToString() + " (" + nCount.ToString() + ") " + startTime.ToString("G");
                         LblInicio.Refresh();
 
                         // Every 10 commands this runs a GC and saves the Executado flags so far.
@@ -354,14 +354,13 @@ namespace ALBETRA
                                 // After the enrolled users are cleared, user 1 is recreated under
                                 // the name "ADMIN", followed by a SetEnrollData call. This case
                                 // and FK_EmptyEnrollData run the same steps.
-                                var vM1 = "ADMIN";
-                                object vM2 = new VariantWrapper(vM1);
-                                axFP_CLOCK.SetUserName(0, terminalID, 1, 1, ref vM2);
+                                object vAdminDeleteAll = new VariantWrapper("ADMIN");
+                                axFP_CLOCK.SetUserName(0, terminalID, 1, 1, ref vAdminDeleteAll);
                                 VerificaPing();
                                 DelaySeDebug(true);
 
-                                object vPhoto = null;
-                                axFP_CLOCK.SetEnrollData(terminalID, 1, terminalID, 10, 1, ref vPhoto, 2018);
+                                object vDadosDeleteAll = null;
+                                axFP_CLOCK.SetEnrollData(terminalID, 1, terminalID, 10, 1, ref vDadosDeleteAll, 2018);
                                 DelaySeDebug(true);
                                 ListaC[i].Executado = true;
                                 break;
@@ -371,14 +370,13 @@ namespace ALBETRA
                                 VerificaPing();
                                 DelaySeDebug(true);
 
-                                var vA1 = "ADMIN";
-                                object vA2 = new VariantWrapper(vA1);
-                                axFP_CLOCK.SetUserName(0, terminalID, 1, 1, ref vA2);
+                                object vAdminEmpty = new VariantWrapper("ADMIN");
+                                axFP_CLOCK.SetUserName(0, terminalID, 1, 1, ref vAdminEmpty);
                                 VerificaPing();
                                 DelaySeDebug(true);
 
-                                object vA3 = null;
-                                axFP_CLOCK.SetEnrollData(terminalID, 1, terminalID, 10, 1, ref vA3, 2018);
+                                object vDadosEmpty = null;
+                                axFP_CLOCK.SetEnrollData(terminalID, 1, terminalID, 10, 1, ref vDadosEmpty, 2018);
                                 DelaySeDebug(true);
                                 ListaC[i].Executado = true;
                                 break;
@@ -624,7 +622,7 @@ namespace ALBETRA
                                         // The SetEnrollPhotoCS return value is not checked. The
                                         // command is marked executed whenever UploadFoto does not
                                         // throw.
-                                        UploadFoto((Convert.ToInt32(c.EnrollNumber)), foto.FacePhotoBlob);
+                                        UploadFoto(Convert.ToInt32(c.EnrollNumber), foto.FacePhotoBlob);
                                         
                                         DelaySeDebug(true, 100);
                                         ListaC[i].Executado = true;
@@ -717,11 +715,10 @@ namespace ALBETRA
         private bool UploadFoto(int id, byte[] foto)
         {
             IntPtr pHeap = Marshal.AllocHGlobal(foto.Length);
-            var vM2 = foto;
-            Marshal.Copy(vM2, 0, pHeap, vM2.Length);
+            Marshal.Copy(foto, 0, pHeap, foto.Length);
             try
             {
-                return axFP_CLOCK.SetEnrollPhotoCS(terminalID, id, vM2.Length, pHeap);
+                return axFP_CLOCK.SetEnrollPhotoCS(terminalID, id, foto.Length, pHeap);
             }
             finally
             {
@@ -834,7 +831,7 @@ namespace ALBETRA
             }
         }
 
-        private void PrincipalForm_FormClosing(object sender, FormClosingEventArgs e)
+        private void CADFKv2Form_FormClosing(object sender, FormClosingEventArgs e)
         {
             tDesconecta.Enabled = false;
             timer.Enabled = false;
@@ -880,10 +877,6 @@ namespace ALBETRA
 
                     ReEnviarFacesForm f = new ReEnviarFacesForm();
                     f.ShowDialog();
-                    if (f == null)
-                    {
-                        return;
-                    }
                     f.Dispose();
 
                     return;
@@ -1198,8 +1191,8 @@ namespace ALBETRA
             this.Name = "CADFKv2Form";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "WeldeVex FKv2 []";
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.PrincipalForm_FormClosing);
-            this.Load += new System.EventHandler(this.PrincipalForm_Load);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.CADFKv2Form_FormClosing);
+            this.Load += new System.EventHandler(this.CADFKv2Form_Load);
             this.groupBox1.ResumeLayout(false);
             this.groupBox1.PerformLayout();
             this.pFechando.ResumeLayout(false);
