@@ -32,20 +32,20 @@ namespace ALBETRA.Contextos
         FbConnection getConexao()
         {
             FbConnection fbCon = null;
-            RegistryKey rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\CAD Solucoes", false).OpenSubKey("CAD Server").OpenSubKey("Configuracoes");
+            RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\CAD Solucoes", false).OpenSubKey("CAD Server").OpenSubKey("Configuracoes");
             // Side effect: ctxPortaDS is refreshed on each connection and read afterwards by
             // ObterComponente, which relies on getConexao having run first.
             ctxPortaDS = rk.GetValue("PortaDS").ToString();
 
             if (Program.gAmbiente.Trim() != string.Empty)
             {
-                RegistryKey rkSample = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\CAD Solucoes\Ambientes", false).OpenSubKey(Program.gAmbiente).OpenSubKey("Configuracoes");
+                RegistryKey rkAmbiente = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\CAD Solucoes\Ambientes", false).OpenSubKey(Program.gAmbiente).OpenSubKey("Configuracoes");
                 fbCon = new FbConnection(
-                    (new FbConnectionStringBuilder() { Database = rkSample.GetValue("FBDatabase").ToString(),
-                                                       DataSource = rkSample.GetValue("FBIPServidor").ToString(), 
-                                                       Port = Convert.ToInt32(rkSample.GetValue("FBPortaServidor").ToString()),
-                                                       UserID = Criptografia.Decripta(rkSample.GetValue("FBUsuario").ToString()), 
-                                                       Password = Criptografia.Decripta(rkSample.GetValue("FBSenha").ToString()), 
+                    (new FbConnectionStringBuilder() { Database = rkAmbiente.GetValue("FBDatabase").ToString(),
+                                                       DataSource = rkAmbiente.GetValue("FBIPServidor").ToString(), 
+                                                       Port = Convert.ToInt32(rkAmbiente.GetValue("FBPortaServidor").ToString()),
+                                                       UserID = Criptografia.Decripta(rkAmbiente.GetValue("FBUsuario").ToString()), 
+                                                       Password = Criptografia.Decripta(rkAmbiente.GetValue("FBSenha").ToString()), 
                                                        Dialect = 3, Pooling = false, 
                                                        ServerType = FbServerType.Default, Charset = "WIN1252", 
                                                        ApplicationName = Application.ProductName, 
@@ -91,8 +91,8 @@ namespace ALBETRA.Contextos
                 try
                 {
                     string sReenvios = "execute procedure FK_REENVIATODOS(" + nSeqComponente.ToString() + ",'" + (bApagarTodos ? "S" : "N") + "')";
-                    var fbCKPListaLocked = new FbCommand(sReenvios, fbCon, transaction);
-                    fbCKPListaLocked.ExecuteNonQuery();
+                    var cmdReenvios = new FbCommand(sReenvios, fbCon, transaction);
+                    cmdReenvios.ExecuteNonQuery();
                     transaction.Commit();
                     return;
                 }
@@ -120,8 +120,8 @@ namespace ALBETRA.Contextos
                     int n = Convert.ToInt32(aEnroll);
 
                     string sReenvios = "execute procedure fk_reenviaenrollespecifico(" + n.ToString() + ", " + (nSeqComponente == -1? -1: -1).ToString() + ")";
-                    var fbCKPListaLocked = new FbCommand(sReenvios, fbCon, transaction);
-                    fbCKPListaLocked.ExecuteNonQuery();
+                    var cmdReenvios = new FbCommand(sReenvios, fbCon, transaction);
+                    cmdReenvios.ExecuteNonQuery();
                     transaction.Commit();
                     return;
                 }
@@ -160,13 +160,13 @@ namespace ALBETRA.Contextos
                     if (nUltimoSequenciaExecutada > -1)
                     {
                         // aproveita o momento para atualizar os futuros comandos...
-                        var fbCKPListaLocked = new FbCommand(
+                        var cmdFuturos = new FbCommand(
                             " update FK_COMANDOS_DISP FKC" +
                             "  set FKC.DHINCLUSAO = dateadd(second, -10, CURRENT_TIMESTAMP)" +
                             "  where (FKC.SEQCOMPONENTE = " + nSeqComponente.ToString() + ") " +
                             "  and (FKC.SEQUENCIA > " + comdisp[nUltimoSequenciaExecutada].Sequencia.ToString() + ") "
                             , fbCon, transaction);
-                        fbCKPListaLocked.ExecuteNonQuery();
+                        cmdFuturos.ExecuteNonQuery();
                         transaction.Commit();
                     }
                     return;
@@ -199,7 +199,6 @@ namespace ALBETRA.Contextos
                 try
                 {
                     string sExecutadosList = "";
-                    string sNaoExecutadosList = "";
                     
                     for (int i=0; i < comdisp.Count; i++)
                     {
@@ -212,17 +211,16 @@ namespace ALBETRA.Contextos
                     // The trailing 0 closes the comma list, so "12,15," becomes "12,15,0". A list
                     // that is just "0" means nothing to mark.
                     sExecutadosList = sExecutadosList.Trim() + "0";
-                    sNaoExecutadosList = sNaoExecutadosList.Trim() + "0";
 
 
                     if (sExecutadosList.Trim() != "0")
                     {
-                        var fbCKP = new FbCommand(
+                        var cmdExecutados = new FbCommand(
                             " UPDATE FK_COMANDOS_DISP SET EXECUTADO='S', DHEXECUCAO=CURRENT_TIMESTAMP, TRYS=1 " +
                             " WHERE (SEQCOMPONENTE="+ nSeqComponente.ToString() + ") AND (EXECUTADO='N') " +
                             " AND (SEQUENCIA in (" + sExecutadosList + "))"
                         , fbCon, transaction);
-                        fbCKP.ExecuteNonQuery();
+                        cmdExecutados.ExecuteNonQuery();
                         transaction.Commit();
                     }
 
