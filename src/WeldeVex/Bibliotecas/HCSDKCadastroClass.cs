@@ -26,12 +26,12 @@ namespace WeldeVex.Bibliotecas
             
         }
         /// <summary>
-        /// Reads the card record for enrollNumber from the terminal identified by m_UserID. Returns
+        /// Reads the card record for enrollNumber from the terminal identified by userID. Returns
         /// true only if at least one SUCCESS status arrived and the exchange ended with FINISH;
         /// returns false if the exchange stopped with any other status. Throws if no session could
         /// be opened after 20 attempts.
         /// </summary>
-        public bool ObterDado(int m_UserID, String enrollNumber, IntPtr mainFormHandle)
+        public bool ObterDado(int userID, String enrollNumber, IntPtr mainFormHandle)
         {
             bool bBackRes = false;
             IntPtr ptrCardRecord = IntPtr.Zero;
@@ -39,23 +39,21 @@ namespace WeldeVex.Bibliotecas
             IntPtr ptrCardCond = IntPtr.Zero;
 
             try {
-                CHCNetSDK.NET_DVR_CARD_COND m_struCardCond = new CHCNetSDK.NET_DVR_CARD_COND();
-                m_struCardCond.Init();
-                m_struCardCond.dwSize = (uint)Marshal.SizeOf(m_struCardCond);
+                CHCNetSDK.NET_DVR_CARD_COND struCardCond = new CHCNetSDK.NET_DVR_CARD_COND();
+                struCardCond.Init();
+                struCardCond.dwSize = (uint)Marshal.SizeOf(struCardCond);
                 // One card per request; the send and receive buffers below each hold a single
                 // record.
-                m_struCardCond.dwCardNum = 1;
-                ptrCardCond = Marshal.AllocHGlobal((Int32)m_struCardCond.dwSize);
-                Marshal.StructureToPtr(m_struCardCond, ptrCardCond, false);
+                struCardCond.dwCardNum = 1;
+                ptrCardCond = Marshal.AllocHGlobal((Int32)struCardCond.dwSize);
+                Marshal.StructureToPtr(struCardCond, ptrCardCond, false);
 
                 CHCNetSDK.NET_DVR_CARD_RECORD struCardRecordCond = new CHCNetSDK.NET_DVR_CARD_RECORD();
                 struCardRecordCond.Init();
                 struCardRecordCond.dwSize = (uint)Marshal.SizeOf(struCardRecordCond);
-                byte[] byCardNo = new byte[CHCNetSDK.ACS_CARD_NO_LEN];
-                // The array allocated above is replaced by the encoded bytes, so its length is the
-                // encoded length, not ACS_CARD_NO_LEN. A card number that encodes to more bytes
-                // than byCardNo holds will throw in the copy loop.
-                byCardNo = System.Text.Encoding.UTF8.GetBytes(enrollNumber);
+                // byCardNo has the encoded length, not ACS_CARD_NO_LEN. A card number that encodes
+                // to more bytes than the record's byCardNo holds will throw in the copy loop.
+                byte[] byCardNo = Encoding.UTF8.GetBytes(enrollNumber);
                 for (int i = 0; i < byCardNo.Length; i++)
                 {
                     struCardRecordCond.byCardNo[i] = byCardNo[i];
@@ -78,7 +76,7 @@ namespace WeldeVex.Bibliotecas
                 // We will attempt 20 times. If the config is busy it will not start
                 while (true)
                 {
-                    m_lGetCardCfgHandle = CHCNetSDK.NET_DVR_StartRemoteConfig(m_UserID, CHCNetSDK.NET_DVR_GET_CARD, ptrCardCond, (int)m_struCardCond.dwSize, null, mainFormHandle);
+                    m_lGetCardCfgHandle = CHCNetSDK.NET_DVR_StartRemoteConfig(userID, CHCNetSDK.NET_DVR_GET_CARD, ptrCardCond, (int)struCardCond.dwSize, null, mainFormHandle);
                     if ((m_lGetCardCfgHandle >= 0))
                     {
                         break;
@@ -172,7 +170,7 @@ namespace WeldeVex.Bibliotecas
         /// Deletes the face data tied to enrollNumber. Returns false on any exception or when the
         /// SDK call fails.
         /// </summary>
-        public bool DeletarFace(int m_UserID, String enrollNumber)
+        public bool DeletarFace(int userID, String enrollNumber)
         {
             try { 
                 CHCNetSDK.NET_DVR_FACE_PARAM_CTRL_CARDNO struCtrlParams = new CHCNetSDK.NET_DVR_FACE_PARAM_CTRL_CARDNO();
@@ -183,21 +181,20 @@ namespace WeldeVex.Bibliotecas
 
                 int dwInBufferSize = struCtrlParams.dwSize;
 
-                //Card read failure detection enable      
-                byte[] cardStri = System.Text.Encoding.UTF8.GetBytes(enrollNumber);
-                for (int i = 0; i < cardStri.Length; i++)
+                byte[] byCardNo = Encoding.UTF8.GetBytes(enrollNumber);
+                for (int i = 0; i < byCardNo.Length; i++)
                 {
-                    struCtrlParams.struByCard.byCardNo[i] = cardStri[i];
+                    struCtrlParams.struByCard.byCardNo[i] = byCardNo[i];
                 }
 
                 // Card readers are numbered from 1 and the array index from 0, so reader 1 maps to
                 // index 0. The check keeps the index from going negative.
-                int dwReadFail = 1;
-                if (dwReadFail <= 0)
+                int dwCardReaderNo = 1;
+                if (dwCardReaderNo <= 0)
                 {
-                    dwReadFail = 1;
+                    dwCardReaderNo = 1;
                 }
-                struCtrlParams.struByCard.byEnableCardReader[dwReadFail - 1] = 1;
+                struCtrlParams.struByCard.byEnableCardReader[dwCardReaderNo - 1] = 1;
 
                 //Face ID (up to two faces can be linked)              
                 for (int i = 0; i < 2; i++)
@@ -205,7 +202,7 @@ namespace WeldeVex.Bibliotecas
                     struCtrlParams.struByCard.byFaceID[i] = 1;
                 }
 
-                if (!CHCNetSDK.NET_DVR_RemoteControl(m_UserID, CHCNetSDK.NET_DVR_DEL_FACE_PARAM_CFG, ref struCtrlParams, dwInBufferSize))
+                if (!CHCNetSDK.NET_DVR_RemoteControl(userID, CHCNetSDK.NET_DVR_DEL_FACE_PARAM_CFG, ref struCtrlParams, dwInBufferSize))
                 {
                     return false;
                 }
@@ -223,7 +220,7 @@ namespace WeldeVex.Bibliotecas
         /// Deletes the card for enrollNumber. lastError receives the SDK error code when a step
         /// fails, or stays 0.
         /// </summary>
-        public bool DeletarDado(int m_UserID, string enrollNumber, IntPtr mainFormHandle, out uint lastError)
+        public bool DeletarDado(int userID, string enrollNumber, IntPtr mainFormHandle, out uint lastError)
         {
 
             bool bBackRes = false;
@@ -232,19 +229,18 @@ namespace WeldeVex.Bibliotecas
             IntPtr ptrCardSend = IntPtr.Zero;
             IntPtr ptrCardStatus = IntPtr.Zero;
             
-            CHCNetSDK.NET_DVR_CARD_COND m_struCardCond = new CHCNetSDK.NET_DVR_CARD_COND();
-            m_struCardCond.Init();
-            m_struCardCond.dwSize = (uint)Marshal.SizeOf(m_struCardCond);
-            m_struCardCond.dwCardNum = 1;
-            ptrCardCond = Marshal.AllocHGlobal((Int32)m_struCardCond.dwSize);
-            Marshal.StructureToPtr(m_struCardCond, ptrCardCond, false);
+            CHCNetSDK.NET_DVR_CARD_COND struCardCond = new CHCNetSDK.NET_DVR_CARD_COND();
+            struCardCond.Init();
+            struCardCond.dwSize = (uint)Marshal.SizeOf(struCardCond);
+            struCardCond.dwCardNum = 1;
+            ptrCardCond = Marshal.AllocHGlobal((Int32)struCardCond.dwSize);
+            Marshal.StructureToPtr(struCardCond, ptrCardCond, false);
 
             CHCNetSDK.NET_DVR_CARD_SEND_DATA struCardSendData = new CHCNetSDK.NET_DVR_CARD_SEND_DATA();
             struCardSendData.Init();
             struCardSendData.dwSize = (uint)Marshal.SizeOf(struCardSendData);
 
-            byte[] byCardNo = new byte[CHCNetSDK.ACS_CARD_NO_LEN];
-            byCardNo = System.Text.Encoding.UTF8.GetBytes(enrollNumber);
+            byte[] byCardNo = Encoding.UTF8.GetBytes(enrollNumber);
             for (int i = 0; i < byCardNo.Length; i++)
             {
                 struCardSendData.byCardNo[i] = byCardNo[i];
@@ -259,7 +255,7 @@ namespace WeldeVex.Bibliotecas
             Marshal.StructureToPtr(struCardStatus, ptrCardStatus, false);
 
             // Unlike ObterDado, there is a single start attempt with no retry.
-            m_lGetCardCfgHandle = CHCNetSDK.NET_DVR_StartRemoteConfig(m_UserID, CHCNetSDK.NET_DVR_DEL_CARD, ptrCardCond, (int)m_struCardCond.dwSize, null, mainFormHandle);
+            m_lGetCardCfgHandle = CHCNetSDK.NET_DVR_StartRemoteConfig(userID, CHCNetSDK.NET_DVR_DEL_CARD, ptrCardCond, (int)struCardCond.dwSize, null, mainFormHandle);
             if (m_lGetCardCfgHandle < 0)
             {
                 Marshal.FreeHGlobal(ptrCardCond);
@@ -317,21 +313,21 @@ namespace WeldeVex.Bibliotecas
         /// Writes the card record for enrollNumber with the name nomePessoa. The SET_CARD session
         /// is opened here, and SendCardData uses the handle stored in m_lSetCardCfgHandle.
         /// </summary>
-        public bool EnviarDado(int m_UserID, String enrollNumber, string nomePessoa)
+        public bool EnviarDado(int userID, String enrollNumber, string nomePessoa)
         {
 
             bool bBackRes = false;
 
             IntPtr ptrCardCond = IntPtr.Zero;
 
-            CHCNetSDK.NET_DVR_CARD_COND m_struCardCond = new CHCNetSDK.NET_DVR_CARD_COND();
-            m_struCardCond.Init();
-            m_struCardCond.dwSize = (uint)Marshal.SizeOf(m_struCardCond);
-            m_struCardCond.dwCardNum = 1;
-            ptrCardCond = Marshal.AllocHGlobal((Int32)m_struCardCond.dwSize);
-            Marshal.StructureToPtr(m_struCardCond, ptrCardCond, false);
+            CHCNetSDK.NET_DVR_CARD_COND struCardCond = new CHCNetSDK.NET_DVR_CARD_COND();
+            struCardCond.Init();
+            struCardCond.dwSize = (uint)Marshal.SizeOf(struCardCond);
+            struCardCond.dwCardNum = 1;
+            ptrCardCond = Marshal.AllocHGlobal((Int32)struCardCond.dwSize);
+            Marshal.StructureToPtr(struCardCond, ptrCardCond, false);
 
-            m_lSetCardCfgHandle = CHCNetSDK.NET_DVR_StartRemoteConfig(m_UserID, CHCNetSDK.NET_DVR_SET_CARD, ptrCardCond, (int)m_struCardCond.dwSize, null, IntPtr.Zero);
+            m_lSetCardCfgHandle = CHCNetSDK.NET_DVR_StartRemoteConfig(userID, CHCNetSDK.NET_DVR_SET_CARD, ptrCardCond, (int)struCardCond.dwSize, null, IntPtr.Zero);
             if (m_lSetCardCfgHandle < 0)
             {
                 CHCNetSDK.NET_DVR_GetLastError();
@@ -368,25 +364,23 @@ namespace WeldeVex.Bibliotecas
             struCardRecordCond.byCardType = 1; //Normal card
 
             // Card Number
-            byte[] byCardNo = new byte[CHCNetSDK.ACS_CARD_NO_LEN];
-            byCardNo = System.Text.Encoding.UTF8.GetBytes(enrollNumber);
+            byte[] byCardNo = Encoding.UTF8.GetBytes(enrollNumber);
             
             for (int i = 0; i < byCardNo.Length; i++)
             {
                 struCardRecordCond.byCardNo[i] = byCardNo[i];
             }
 
-            // Card права
-            UInt16.TryParse("1", out struCardRecordCond.wCardRightPlan[0]);
+            // Card rights plan
+            struCardRecordCond.wCardRightPlan[0] = 1;
 
             // EmpId
             UInt32.TryParse(enrollNumber, out struCardRecordCond.dwEmployeeNo);
 
             // Employee name
-            byte[] name = new byte[CHCNetSDK.NAME_LEN];
             // The name uses the system ANSI code page, not UTF-8, and is cut at the length of
             // byName. Multibyte text may be cut in the middle of a character.
-            name = System.Text.Encoding.Default.GetBytes(nomePessoa);
+            byte[] name = Encoding.Default.GetBytes(nomePessoa);
 
             for (int i = 0; i < name.Length && i < struCardRecordCond.byName.Length; i++)
             {
@@ -408,14 +402,13 @@ namespace WeldeVex.Bibliotecas
             struCardRecordCond.struValid.struEndTime.byMinute = 11;
             struCardRecordCond.struValid.struEndTime.bySecond = 11;
 
-            // Grants door 1 and assigns plan 1 to the first right slot, which repeats the parse
+            // Grants door 1 and assigns plan 1 to the first right slot, which repeats the assignment
             // above.
             struCardRecordCond.byDoorRight[0] = 1;
             struCardRecordCond.wCardRightPlan[0] = 1;
 
             // Open IN buffer
-            IntPtr ptrCardRecord = IntPtr.Zero;
-            ptrCardRecord = Marshal.AllocHGlobal((Int32)struCardRecordCond.dwSize);
+            IntPtr ptrCardRecord = Marshal.AllocHGlobal((Int32)struCardRecordCond.dwSize);
             Marshal.StructureToPtr(struCardRecordCond, ptrCardRecord, false);
 
             // Open OUT buffer
@@ -476,24 +469,24 @@ namespace WeldeVex.Bibliotecas
         /// Uploads the face photo in filePath for enrollNumber using reader 1. If the file is
         /// missing, empty or larger than 200 KB, the record is still sent, but with no image data.
         /// </summary>
-        public bool EnviarFace(int m_UserID, String enrollNumber,String filePath)
+        public bool EnviarFace(int userID, String enrollNumber,String filePath)
         {
             bool bBackRes = false;
             CHCNetSDK.NET_DVR_FACE_COND struFaceCondCfg = new CHCNetSDK.NET_DVR_FACE_COND();
             struFaceCondCfg.init();
             struFaceCondCfg.dwSize = Marshal.SizeOf(struFaceCondCfg);
             struFaceCondCfg.dwFaceNum = 1;
-            int.TryParse("1", out struFaceCondCfg.dwEnableReaderNo);
-            byte[] cardStri = System.Text.Encoding.UTF8.GetBytes(enrollNumber);
-            for (int i = 0; i < cardStri.Length; i++)
+            struFaceCondCfg.dwEnableReaderNo = 1;
+            byte[] byCardNo = Encoding.UTF8.GetBytes(enrollNumber);
+            for (int i = 0; i < byCardNo.Length; i++)
             {
-                struFaceCondCfg.byCardNo[i] = cardStri[i];
+                struFaceCondCfg.byCardNo[i] = byCardNo[i];
             }
             
             int dwCondSize = struFaceCondCfg.dwSize;
             IntPtr ptrFaceCond = Marshal.AllocHGlobal(dwCondSize);
             Marshal.StructureToPtr(struFaceCondCfg, ptrFaceCond, false);
-            m_lSetFaceCfgHandle = CHCNetSDK.NET_DVR_StartRemoteConfig(m_UserID, CHCNetSDK.NET_DVR_SET_FACE, ptrFaceCond, dwCondSize, null, IntPtr.Zero);
+            m_lSetFaceCfgHandle = CHCNetSDK.NET_DVR_StartRemoteConfig(userID, CHCNetSDK.NET_DVR_SET_FACE, ptrFaceCond, dwCondSize, null, IntPtr.Zero);
             if (-1 == m_lSetFaceCfgHandle)
             {
                 Marshal.FreeHGlobal(ptrFaceCond);
@@ -502,11 +495,10 @@ namespace WeldeVex.Bibliotecas
             }
             CHCNetSDK.NET_DVR_FACE_RECORD struFaceData = new CHCNetSDK.NET_DVR_FACE_RECORD();
             struFaceData.init();
-            struFaceData.dwSize = System.Runtime.InteropServices.Marshal.SizeOf(struFaceData);
-            byte[] cardStri1 = System.Text.Encoding.UTF8.GetBytes(enrollNumber);
-            for (int i = 0; i < cardStri1.Length; i++)
+            struFaceData.dwSize = Marshal.SizeOf(struFaceData);
+            for (int i = 0; i < byCardNo.Length; i++)
             {
-                struFaceData.byCardNo[i] = cardStri1[i];
+                struFaceData.byCardNo[i] = byCardNo[i];
             }
 
             // Read image and check if image size is GT 200kB
@@ -531,7 +523,7 @@ namespace WeldeVex.Bibliotecas
                         // A SUCCESS whose byRecvStatus is not 1 ends the loop and leaves
                         // bBackRes false.
                         ProcessSetFaceData(ref struFaceStatus, ref flag);
-                        bBackRes  = struFaceStatus.byRecvStatus == 1;
+                        bBackRes = struFaceStatus.byRecvStatus == 1;
                         break;
                     case CHCNetSDK.NET_SDK_GET_NEXT_STATUS_NEED_WAIT:
                         Thread.Sleep(50);
@@ -592,15 +584,15 @@ namespace WeldeVex.Bibliotecas
             }
             try
             {
-                Int32.TryParse(fs.Length.ToString(), out struRecord.dwFaceLen);
+                struRecord.dwFaceLen = (int)fs.Length;
                 int nLen = struRecord.dwFaceLen;
                 byte[] by = new byte[nLen];
-                struRecord.pFaceBuffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(nLen);
+                struRecord.pFaceBuffer = Marshal.AllocHGlobal(nLen);
 
                 // The number of bytes actually read is not checked; a short read leaves the rest
                 // of the buffer as zeros.
                 fs.Read(by, 0, nLen);
-                System.Runtime.InteropServices.Marshal.Copy(by, 0, struRecord.pFaceBuffer, nLen);
+                Marshal.Copy(by, 0, struRecord.pFaceBuffer, nLen);
                 fs.Close();
             }
             catch
